@@ -189,7 +189,7 @@ namespace TAUNT
             try
             {
                 Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                centers = File.ReadAllLines(maphome + @"\centers.txt").ToList();
+                centers = File.ReadAllLines(maphome + @"/centers.txt").ToList();
             }
             catch (Exception)
             {
@@ -201,7 +201,7 @@ namespace TAUNT
             int map_width, map_height;
             try
             {
-                List<string> map_prop = File.ReadAllLines(maphome + @"\map.properties").ToList();
+                List<string> map_prop = File.ReadAllLines(maphome + @"/map.properties").ToList();
                 // Takes the first line containing the key and the text after the first '=', e.g.
                 // "map.width=3000" gives 3000; a missing key makes First throw and is caught
                 // below.
@@ -230,7 +230,7 @@ namespace TAUNT
                 Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
                 // Uses the first file whose path contains ".xml" in the games folder; only a
                 // missing folder is handled, an empty one throws from First unhandled.
-                gamefile = Directory.GetFiles(maphome + @"\games").First(s => s.Contains(".xml")).Split('\\').Last();
+                gamefile = Path.GetFileName(Directory.GetFiles(maphome + @"/games").First(s => s.Contains(".xml")));
             }
             catch (DirectoryNotFoundException)
             {
@@ -246,7 +246,7 @@ namespace TAUNT
                 // any DOCTYPE reference.
                 settings.DtdProcessing = DtdProcessing.Ignore;
                 settings.XmlResolver = null;
-                XmlReader map_reader = XmlReader.Create(maphome + @"\games\" + gamefile, settings);
+                XmlReader map_reader = XmlReader.Create(maphome + @"/games/" + gamefile, settings);
                 game.Load(map_reader);
             }
             catch
@@ -271,13 +271,13 @@ namespace TAUNT
                     // An empty name (e.g. from a trailing colon) gets a blank 8x8 bitmap instead
                     // of a file load.
                     if (resource != "")
-                        resourceicon = new Bitmap(iconhome + @"\" + resource + ".png");
+                        resourceicon = new Bitmap(iconhome + @"/" + resource + ".png");
                     else
                         resourceicon = new Bitmap(8, 8);
                 }
                 catch
                 {
-                    log.Add("ERROR: an exception occured when trying to load resource icon from path >" + iconhome + @"\" + resource + ".png<.");
+                    log.Add("ERROR: an exception occured when trying to load resource icon from path >" + iconhome + @"/" + resource + ".png<.");
                     File.WriteAllLines("log.txt", log);
                     return;
                 }
@@ -427,14 +427,14 @@ namespace TAUNT
                     namepic = font_impassable.OutlinedTerrName(name_to_display, resources, text_gap, below_text_gap);
                 else
                     namepic = font_normal.OutlinedTerrName(name_to_display, resources, text_gap, below_text_gap);
-                if (!Directory.Exists(maphome + @"\territoryNames"))
-                    Directory.CreateDirectory(maphome + @"\territoryNames");
+                if (!Directory.Exists(maphome + @"/territoryNames"))
+                    Directory.CreateDirectory(maphome + @"/territoryNames");
                 try
                 {
                     Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
                     // The image file is named after the real territory name, not the displayed
                     // replacement.
-                    namepic.Save(maphome + @"\territoryNames\" + territory + ".png");
+                    namepic.Save(maphome + @"/territoryNames/" + territory + ".png");
                 }
                 catch
                 {
@@ -477,7 +477,7 @@ namespace TAUNT
                 try
                 {
                     Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    File.WriteAllLines(maphome + @"\name_place.txt", name_placements);
+                    File.WriteAllLines(maphome + @"/name_place.txt", name_placements);
                 }
                 catch
                 {
@@ -489,7 +489,7 @@ namespace TAUNT
                 try
                 {
                     Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    File.WriteAllLines(maphome + @"\pu_place.txt", pu_placements);
+                    File.WriteAllLines(maphome + @"/pu_place.txt", pu_placements);
                 }
                 catch
                 {
@@ -506,13 +506,13 @@ namespace TAUNT
             {
                 if (max_pu_displayed >= 0)
                 {
-                    if (!Directory.Exists(maphome + @"\PUs"))
-                        Directory.CreateDirectory(maphome + @"\PUs");
+                    if (!Directory.Exists(maphome + @"/PUs"))
+                        Directory.CreateDirectory(maphome + @"/PUs");
                     // Inclusive bound: max_pu_displayed 3 writes 0.png, 1.png, 2.png and 3.png.
                     for (int i = 0; i <= max_pu_displayed; i++)
                     {
                         Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                        font_pu.OutlinedText(i.ToString()).Save(maphome + @"\PUs\" + i + ".png");
+                        font_pu.OutlinedText(i.ToString()).Save(maphome + @"/PUs/" + i + ".png");
                     }
                 }
                 else
