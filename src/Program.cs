@@ -216,11 +216,21 @@ namespace TAUNT
             }
             //centers are territoryname  (x,y)
             Dictionary<string, Point> centers_dictionary = new Dictionary<string, Point>();
-            // A duplicate territory name or a malformed line throws here, outside any handler,
-            // ending the program without writing log.txt.
+            // A duplicate territory name or a malformed line stops the run with an ERROR.
             foreach (string c in centers)
-                centers_dictionary.Add(c.Split(new string[] { "  " }, StringSplitOptions.RemoveEmptyEntries)[0],
-                    new Point(Convert.ToInt32(c.Split(new char[] { '(', ',' })[1]), Convert.ToInt32(c.Split(new char[] { ',', ')' })[1])));
+            {
+                try
+                {
+                    centers_dictionary.Add(c.Split(new string[] { "  " }, StringSplitOptions.RemoveEmptyEntries)[0],
+                        new Point(Convert.ToInt32(c.Split(new char[] { '(', ',' })[1]), Convert.ToInt32(c.Split(new char[] { ',', ')' })[1])));
+                }
+                catch
+                {
+                    log.Add("ERROR: could not interpret line >" + c + "< in centers.txt.");
+                    File.WriteAllLines("log.txt", log);
+                    return;
+                }
+            }
 
             //map & game xml
             XmlDocument game = new XmlDocument();
@@ -228,13 +238,18 @@ namespace TAUNT
             try
             {
                 Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                // Uses the first file whose path contains ".xml" in the games folder; only a
-                // missing folder is handled, an empty one throws from First unhandled.
+                // Uses the first file whose path contains ".xml" in the games folder.
                 gamefile = Path.GetFileName(Directory.GetFiles(maphome + @"/games").First(s => s.Contains(".xml")));
             }
             catch (DirectoryNotFoundException)
             {
                 log.Add("ERROR: no games folder found in the map folder.");
+                File.WriteAllLines("log.txt", log);
+                return;
+            }
+            catch (InvalidOperationException)
+            {
+                log.Add("ERROR: no game xml file found in the games folder.");
                 File.WriteAllLines("log.txt", log);
                 return;
             }
@@ -246,8 +261,8 @@ namespace TAUNT
                 // any DOCTYPE reference.
                 settings.DtdProcessing = DtdProcessing.Ignore;
                 settings.XmlResolver = null;
-                XmlReader map_reader = XmlReader.Create(maphome + @"/games/" + gamefile, settings);
-                game.Load(map_reader);
+                using (XmlReader map_reader = XmlReader.Create(maphome + @"/games/" + gamefile, settings))
+                    game.Load(map_reader);
             }
             catch
             {
@@ -322,8 +337,10 @@ namespace TAUNT
             }
             catch
             {
-                // Only critical lookups throw, and none of these are critical, so this exit is
-                // reached only on an unexpected exception and writes no log.
+                // None of these lookups is critical, so this exit is reached only on an
+                // unexpected exception, e.g. a number too large for an int.
+                log.Add("ERROR: could not read the fonts or the gap and PU settings.");
+                File.WriteAllLines("log.txt", log);
                 return;
             }
 
@@ -341,7 +358,7 @@ namespace TAUNT
                     }
                     catch
                     {
-                        log.Add("WARNING: could not interpret a line in name replacement: " + xn.ToString());
+                        log.Add("WARNING: could not interpret a line in name replacement: " + xn.OuterXml);
                     }
                 }
             }
@@ -376,9 +393,9 @@ namespace TAUNT
                 try
                 {
                     territory = territoryAttachment.Attributes["attachTo"].Value;
-                    // A territory name containing an apostrophe breaks this XPath query and the
-                    // whole run stops as an invalid game file.
-                    XmlNode territoryPropertyNode = game.SelectSingleNode("//territory[@name='" + territory + "']");
+                    // Compared outside the XPath query, so any character in a name (an apostrophe
+                    // too) is matched as it stands.
+                    XmlNode territoryPropertyNode = game.SelectNodes("//territory").Cast<XmlNode>().FirstOrDefault(n => n.Attributes["name"] != null && n.Attributes["name"].Value == territory);
                     if (territoryPropertyNode.Attributes["water"] != null)
                         if (territoryPropertyNode.Attributes["water"].Value == "true")
                             is_water = true;
@@ -470,6 +487,7 @@ namespace TAUNT
                     else
                         log.Add("Missing center for territory >" + territory + "<.");
                 }
+                namepic.Dispose();
             }
 
             if (generate_name_positions)
@@ -512,7 +530,8 @@ namespace TAUNT
                     for (int i = 0; i <= max_pu_displayed; i++)
                     {
                         Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                        font_pu.OutlinedText(i.ToString()).Save(maphome + @"/PUs/" + i + ".png");
+                        using (Bitmap pu_image = font_pu.OutlinedText(i.ToString()))
+                            pu_image.Save(maphome + @"/PUs/" + i + ".png");
                     }
                 }
                 else

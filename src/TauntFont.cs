@@ -118,6 +118,8 @@ namespace TAUNT
             Bitmap temp = new Bitmap(1, 1);
             Graphics graphics = Graphics.FromImage(temp);
             SizeF namesize = graphics.MeasureString(name, font);
+            graphics.Dispose();
+            temp.Dispose();
 
             // Width fits the wider of the name and the icon row; the row width repeats the one
             // used for x below so both stay centered alike.
@@ -130,7 +132,8 @@ namespace TAUNT
             graphics = Graphics.FromImage(result);
             graphics.TextRenderingHint = antialias;
             graphics.Clear(Color.Transparent);
-            graphics.DrawString(name, font, new SolidBrush(fontcolor), (int)((result.Width - namesize.Width) / 2), 0);
+            using (SolidBrush brush = new SolidBrush(fontcolor))
+                graphics.DrawString(name, font, brush, (int)((result.Width - namesize.Width) / 2), 0);
             // Start x centers the whole row; each resource group then advances by its width plus
             // the gap.
             int x = (result.Width - (icons.Sum(i => i.Width()) + (icons.Count - 1) * icon_gap)) / 2;
@@ -139,6 +142,7 @@ namespace TAUNT
                 icons[i].Draw(graphics, x, (int)namesize.Height + text_gap);
                 x = x + icon_gap + icons[i].Width();
             }
+            graphics.Dispose();
             return result;
         }
         //draw only outlinedtext
@@ -147,13 +151,17 @@ namespace TAUNT
             Bitmap temp = new Bitmap(1, 1);
             Graphics graphics = Graphics.FromImage(temp);
             SizeF namesize = graphics.MeasureString(text, font);
+            graphics.Dispose();
+            temp.Dispose();
             int width = ((int)namesize.Width);
             int height = (int)namesize.Height;
             Bitmap result = new Bitmap(width, height);
             graphics = Graphics.FromImage(result);
             graphics.TextRenderingHint = antialias;
             graphics.Clear(Color.Transparent);
-            graphics.DrawString(text, font, new SolidBrush(fontcolor), (int)((result.Width - namesize.Width) / 2), 0);
+            using (SolidBrush brush = new SolidBrush(fontcolor))
+                graphics.DrawString(text, font, brush, (int)((result.Width - namesize.Width) / 2), 0);
+            graphics.Dispose();
             return result;
         }
         //apply outline to pic
@@ -225,12 +233,14 @@ namespace TAUNT
         //generate outlined text
         public Bitmap OutlinedText(string text)
         {
-            return Outline(GenerateSimpleText(text));
+            using (Bitmap text_bitmap = GenerateSimpleText(text))
+                return Outline(text_bitmap);
         }
         //generate outlined territory name with resources icons
         public Bitmap OutlinedTerrName(string terrname, List<ResourceIcon> icons, int icon_gap, int text_gap)
         {
-            return Outline(GenerateBitmap(terrname, icons, icon_gap, text_gap));
+            using (Bitmap name_bitmap = GenerateBitmap(terrname, icons, icon_gap, text_gap))
+                return Outline(name_bitmap);
         }
     }
 }

@@ -95,7 +95,8 @@ namespace TAUNT.Tests
             Assert.Contains(Color.Red.ToArgb(), Colors(Image("territoryNames/Gamma")));
             Assert.DoesNotContain(Color.Black.ToArgb(), Colors(Image("territoryNames/Gamma")));
             Assert.Contains(Color.Blue.ToArgb(), Colors(Image("territoryNames/Sea Zone")));
-            Assert.Contains(Color.Gray.ToArgb(), Colors(Image("territoryNames/Mountain")));
+            // An apostrophe in a territory's name is matched like any other character.
+            Assert.Contains(Color.Gray.ToArgb(), Colors(Image("territoryNames/Giant's Mountain")));
             Assert.Contains(Color.Black.ToArgb(), Colors(Image("territoryNames/Alpha")));
 
             // Beta is shown by its replacement name, far wider than "Beta".
@@ -163,7 +164,10 @@ namespace TAUNT.Tests
             Assert.Contains("ERROR: no centers.txt found in the map folder.", Run());
             Assert.False(Directory.Exists(map + "/territoryNames"));
 
-            File.Copy(exe_folder + "data/map/centers.txt", map + "/centers.txt");
+            File.WriteAllLines(map + "/centers.txt", new[] { "Alpha  (5,5)", "", "Beta  (200,150)" });
+            Assert.Contains("ERROR: could not interpret line >< in centers.txt.", Run());
+
+            File.Copy(exe_folder + "data/map/centers.txt", map + "/centers.txt", true);
             XmlNode maximum = Setting("maximum pu string").OwnerElement;
             maximum.ParentNode.RemoveChild(maximum);
             string log = Run();
