@@ -211,21 +211,21 @@ namespace TAUNT
 
                     // Combined transparency is the product of the text's and the outline's
                     // transparency, normalized by 255*255 = 65025.
-                    float orig_alpha = (255 - coloratpx.A) * (255 - outlinevalue[x, y]);
-                    orig_alpha = orig_alpha / 65025f;
+                    float transparency = (255 - coloratpx.A) * (255 - outlinevalue[x, y]);
+                    transparency = transparency / 65025f;
                     // Colors below are premultiplied by coverage, so dividing by the final alpha
                     // undoes that; a fully transparent pixel gives 1/0 = infinity.
-                    float alphamultiply = 1f / (1f - orig_alpha);
+                    float alphamultiply = 1f / (1f - transparency);
 
-                    float factor1 = coloratpx.A / 255f;
-                    float factor2 = outlinevalue[x, y] / 255f;
+                    float text_alpha = coloratpx.A / 255f;
+                    float outline_alpha = outlinevalue[x, y] / 255f;
                     // Text color over the outline color ("over" compositing), with the outline
                     // weighted by its strength and the text's transparency.
-                    byte newR = (byte)((coloratpx.R * factor1 + (1f - factor1) * factor2 * outlinecolor.R) * alphamultiply);
-                    byte newG = (byte)((coloratpx.G * factor1 + (1f - factor1) * factor2 * outlinecolor.G) * alphamultiply);
-                    byte newB = (byte)((coloratpx.B * factor1 + (1f - factor1) * factor2 * outlinecolor.B) * alphamultiply);
+                    byte newR = (byte)((coloratpx.R * text_alpha + (1f - text_alpha) * outline_alpha * outlinecolor.R) * alphamultiply);
+                    byte newG = (byte)((coloratpx.G * text_alpha + (1f - text_alpha) * outline_alpha * outlinecolor.G) * alphamultiply);
+                    byte newB = (byte)((coloratpx.B * text_alpha + (1f - text_alpha) * outline_alpha * outlinecolor.B) * alphamultiply);
 
-                    result.SetPixel(x, y, Color.FromArgb((byte)(255f * (1f - orig_alpha)), newR, newG, newB));
+                    result.SetPixel(x, y, Color.FromArgb((byte)(255f * (1f - transparency)), newR, newG, newB));
                 }
             }
             return result;
