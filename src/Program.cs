@@ -46,13 +46,11 @@ namespace TAUNT
         /// </summary>
         private static int ConfigXml(XmlDocument xmlconfig, string nodeselector, string attribute, int def, bool critical = false)
         {
-            string temp;
             try
             {
                 // With critical set, a missing attribute throws a plain Exception from the string
                 // overload, which is not caught here and propagates to the caller.
-                temp = ConfigXml(xmlconfig, nodeselector, attribute, def.ToString(), critical);
-                return Convert.ToInt32(temp);
+                return Convert.ToInt32(ConfigXml(xmlconfig, nodeselector, attribute, def.ToString(), critical));
             }
             catch (FormatException)
             {

@@ -153,7 +153,7 @@ namespace TAUNT
             SizeF namesize = graphics.MeasureString(text, font);
             graphics.Dispose();
             temp.Dispose();
-            int width = ((int)namesize.Width);
+            int width = (int)namesize.Width;
             int height = (int)namesize.Height;
             Bitmap result = new Bitmap(width, height);
             graphics = Graphics.FromImage(result);
