@@ -36,12 +36,12 @@ namespace TAUNT.Tests
             TauntFont given = Font(red_arial.Replace("size='12'", "size='20'") + "outlinestrength='120' outlinesharpness='50'");
             Bitmap from_given = Font("type='Arial'", given).OutlinedText("12");
             Assert.Equal(given.OutlinedText("12").Size, from_given.Size);
-            Assert.Contains(Color.Red.ToArgb(), JobTests.Colors(from_given));
+            Assert.Contains(Color.Red.ToArgb(), ProgramTests.Colors(from_given));
             Assert.Contains("WARNING: Font 'test': failed to interpret definition.", log);
 
             Bitmap built_in = Font("type='Arial'").OutlinedText("12");
             Assert.Equal(Font(red_arial + "outlinestrength='0' outlinesharpness='50'").OutlinedText("12").Size, built_in.Size);
-            Assert.DoesNotContain(Color.Red.ToArgb(), JobTests.Colors(built_in));
+            Assert.DoesNotContain(Color.Red.ToArgb(), ProgramTests.Colors(built_in));
         }
 
         [Fact]

@@ -13,14 +13,14 @@ namespace TAUNT.Tests
     /// Runs TAUNT.exe as a user does, on a copy of the sample in tests/data. All tests that read
     /// log.txt (written beside TAUNT.exe) stay in this class, so they never run at the same time.
     /// </summary>
-    public class JobTests : IDisposable
+    public class ProgramTests : IDisposable
     {
         private static readonly string exe_folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
         private readonly string work = Path.Combine(Path.GetTempPath(), "taunt-" + Guid.NewGuid());
         private readonly string map;
         private readonly XmlDocument settings = new XmlDocument();
 
-        public JobTests()
+        public ProgramTests()
         {
             map = work + "/map";
             CopyFolder(exe_folder + "data", work);
